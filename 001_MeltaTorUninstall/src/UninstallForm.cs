@@ -11,7 +11,7 @@ namespace MeltaTorUninstall
     /// </summary>
     public class UninstallForm : Form
     {
-        private const string UNINSTALL_REG_KEY = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MeltaTorAI";
+        private const string UNINSTALL_REG_KEY = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimeRix";
         private CheckBox chkDeleteUserData;
         private Button btnUninstall;
         private Button btnCancel;
@@ -147,20 +147,20 @@ namespace MeltaTorUninstall
             try
             {
                 string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                string[] shortcuts = { "MeltaTorAI.lnk", "PropPulse AI.lnk" };
+                string[] shortcuts = { "BrimeRix.lnk", "PropPulse AI.lnk" };
                 foreach (string lnk in shortcuts)
                 {
                     string f = Path.Combine(desktopPath, lnk);
                     if (File.Exists(f)) File.Delete(f);
                 }
 
-                string smDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "MeltaTorAI");
+                string smDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "BrimeRix");
                 // This recursive delete removes the Start Menu folder together with all the
                 // shortcuts inside it.
                 if (Directory.Exists(smDir)) Directory.Delete(smDir, true);
 
                 string startupPath = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
-                string[] sup = { "MeltaTorAI.lnk" };
+                string[] sup = { "BrimeRix.lnk" };
                 foreach (string lnk in sup)
                 {
                     string f = Path.Combine(startupPath, lnk);
@@ -211,7 +211,7 @@ namespace MeltaTorUninstall
                     // before cmd deletes them. Keeping user data removes only the program files
                     // listed here. Otherwise the whole install folder is removed.
                     string cmdArg = !deleteUserData
-                        ? "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Path.Combine(targetDir, "dist") + "\" & rmdir /s /q \"" + Path.Combine(targetDir, "node_modules") + "\" & del /f /q \"" + Path.Combine(targetDir, "MeltaTorAI*.exe") + "\" \"" + Path.Combine(targetDir, "package*.json") + "\" \"" + Path.Combine(targetDir, "license_public.pem") + "\""
+                        ? "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Path.Combine(targetDir, "dist") + "\" & rmdir /s /q \"" + Path.Combine(targetDir, "node_modules") + "\" & del /f /q \"" + Path.Combine(targetDir, "BrimeRix*.exe") + "\" \"" + Path.Combine(targetDir, "package*.json") + "\" \"" + Path.Combine(targetDir, "license_public.pem") + "\""
                         : "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + targetDir + "\"";
 
                     ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", cmdArg);
