@@ -1,11 +1,17 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using JalleLix;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests {
     public class SetupTests {
-        static T Field<T>(object o, string name) =>
+        static readonly string Desktop = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).FullName;
+
+        internal static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
         [Fact]
@@ -31,6 +37,71 @@ namespace Tests {
                 Assert.Equal(1, Field<int>(form, "currentStep"));
                 accept.Checked = true;
                 Assert.True(next.Enabled);
+            }
+        }
+
+        /// <summary>Walks the wizard to step 3, sets its two boxes and clicks Install &amp; Launch.</summary>
+        static void Install(bool desktopShortcut, bool launchNow) {
+            using (var form = new SetupForm()) {
+                form.Show();
+                var next = Field<Button>(form, "btnNext");
+                next.PerformClick();
+                next.PerformClick();
+                Field<CheckBox>(form, "chkDesktopShortcut").Checked = desktopShortcut;
+                Field<CheckBox>(form, "chkLaunchNow").Checked = launchNow;
+                next.PerformClick();
+                Assert.True(form.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void InstallAndLaunchSetsUpTheCopyBesideTheExeAndStartsIt() {
+            // The wizard installs the folder it runs from, here the tests' own build output.
+            string app = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+            using (var install = new Install()) {
+                install.Enter();
+                File.Delete(Path.Combine(Desktop, "BrimeRix.lnk"));
+                File.WriteAllText(Path.Combine(Desktop, "SyriVik AI.lnk"), "");
+                File.Delete(Path.Combine(app, "package-lock.json"));
+                File.Delete(Path.Combine(app, "data", "terms_accepted.json"));
+                Process.Start(new ProcessStartInfo("node", "src/server.js") { UseShellExecute = false, WorkingDirectory = app });
+                Assert.True(Tests.Install.WaitFor(Tests.Install.ServerAnswers));
+
+                Install(desktopShortcut: true, launchNow: true);
+
+                Assert.True(File.Exists(Path.Combine(app, "package-lock.json")));
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimeRix"))
+                    Assert.Equal(app, key.GetValue("InstallLocation"));
+                Assert.Contains("TargetPath=" + app + "/BrimeRix.exe", File.ReadAllText(Path.Combine(install.Dir, "BrimeRix", "BrimeRix.lnk")));
+                Assert.Contains("TargetPath=" + app + "/BrimeRix-Uninstall.exe", File.ReadAllText(Path.Combine(install.Dir, "BrimeRix", "Uninstall BrimeRix.lnk")));
+                Assert.Contains("TargetPath=" + app + "/BrimeRix.exe", File.ReadAllText(Path.Combine(Desktop, "BrimeRix.lnk")));
+                Assert.False(File.Exists(Path.Combine(Desktop, "SyriVik AI.lnk")));
+                Assert.True(File.Exists(Path.Combine(app, "data", "terms_accepted.json")));
+                Assert.True(Tests.Install.WaitFor(() => File.Exists(install.Edge)));
+                Assert.Equal("--app=http://localhost:3000", File.ReadAllText(install.Edge).Trim());
+            }
+        }
+
+        [Fact]
+        public void InstallWithTheDesktopBoxUntickedMakesOnlyTheStartMenuShortcuts() {
+            using (var install = new Install()) {
+                install.Enter();
+                File.Delete(Path.Combine(Desktop, "BrimeRix.lnk"));
+                Install(desktopShortcut: false, launchNow: false);
+                Assert.True(File.Exists(Path.Combine(install.Dir, "BrimeRix", "BrimeRix.lnk")));
+                Assert.False(File.Exists(Path.Combine(Desktop, "BrimeRix.lnk")));
+            }
+        }
+
+        [Fact]
+        public void RegisterOnlyWritesTheEntryAndShortcutsForTheExesFolder() {
+            using (var install = new Install()) {
+                install.Run("BrimeRix-Setup.exe", "--register-only");
+                Assert.Equal(install.App, install.RegistryValue("InstallLocation"));
+                Assert.Equal("\"" + install.App + "/BrimeRix-Uninstall.exe\" --quiet", install.RegistryValue("QuietUninstallString"));
+                Assert.Contains("TargetPath=" + install.App + "/BrimeRix.exe", File.ReadAllText(Path.Combine(install.Home, "Desktop", "BrimeRix.lnk")));
+                Assert.Contains("TargetPath=" + install.App + "/BrimeRix.exe", File.ReadAllText(Path.Combine(install.Dir, "BrimeRix", "BrimeRix.lnk")));
+                Assert.True(File.Exists(Path.Combine(install.Dir, "BrimeRix", "Uninstall BrimeRix.lnk")));
             }
         }
     }
