@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using Xunit;
@@ -50,6 +51,10 @@ namespace Tests {
             string file = Path.Combine(Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/brimerix/values.xml");
             return File.Exists(file) ? XDocument.Load(file).Root.Elements("value").Single(v => (string)v.Attribute("name") == name).Value : null;
         }
+
+        /// <summary>A control of a dialog, by the name of its field.</summary>
+        public static T Field<T>(object form, string name) =>
+            (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
         public static void Exec(string file, string args) {
             using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })) p.WaitForExit(60000);

@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static Tests.Install;
 
 namespace Tests {
     public class LauncherTests {
@@ -7,9 +8,9 @@ namespace Tests {
         public void StartRunsNpmStartsTheServerAndOpensTheAppWindow() {
             using (var install = new Install()) {
                 install.Run("BrimeRix.exe");
-                Assert.True(Install.ServerAnswers());
+                Assert.True(ServerAnswers());
                 Assert.True(File.Exists(Path.Combine(install.App, "package-lock.json")));
-                Assert.True(Install.WaitFor(() => File.Exists(install.Edge)));
+                Assert.True(WaitFor(() => File.Exists(install.Edge)));
                 Assert.Equal("--app=http://localhost:3000", File.ReadAllText(install.Edge).Trim());
             }
         }
@@ -18,7 +19,7 @@ namespace Tests {
         public void BackgroundStartsTheServerWithoutAWindow() {
             using (var install = new Install()) {
                 install.Run("BrimeRix.exe", "--background");
-                Assert.True(Install.ServerAnswers());
+                Assert.True(ServerAnswers());
                 Assert.False(File.Exists(install.Edge));
             }
         }
@@ -27,9 +28,9 @@ namespace Tests {
         public void StopEndsTheServer() {
             using (var install = new Install()) {
                 install.Run("BrimeRix.exe", "--background");
-                Assert.True(Install.ServerAnswers());
+                Assert.True(ServerAnswers());
                 install.Run("BrimeRix.exe", "--stop");
-                Assert.False(Install.ServerAnswers());
+                Assert.False(ServerAnswers());
             }
         }
 
@@ -37,7 +38,7 @@ namespace Tests {
         public void WithoutNodeNothingStarts() {
             using (var install = new Install()) {
                 install.Run("BrimeRix.exe", "--background", "/usr/bin:/bin");
-                Assert.False(Install.ServerAnswers());
+                Assert.False(ServerAnswers());
                 Assert.False(File.Exists(Path.Combine(install.App, "package-lock.json")));
             }
         }
@@ -48,7 +49,7 @@ namespace Tests {
                 Directory.CreateDirectory(Path.Combine(install.App, "launcher"));
                 File.Copy(Path.Combine(install.App, "BrimeRix.exe"), Path.Combine(install.App, "launcher", "BrimeRix.exe"));
                 install.Run(Path.Combine("launcher", "BrimeRix.exe"), "--background");
-                Assert.True(Install.ServerAnswers());
+                Assert.True(ServerAnswers());
                 Assert.True(File.Exists(Path.Combine(install.App, "package-lock.json")));
             }
         }

@@ -1,18 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using JalleLix;
 using Microsoft.Win32;
 using Xunit;
+using static Tests.Install;
 
 namespace Tests {
     public class SetupTests {
         static readonly string Desktop = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).FullName;
-
-        internal static T Field<T>(object o, string name) =>
-            (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
         [Fact]
         public void WizardWalksTheThreeStepsAndTheAcceptBoxGatesNext() {
@@ -37,11 +34,13 @@ namespace Tests {
                 Assert.Equal(1, Field<int>(form, "currentStep"));
                 accept.Checked = true;
                 Assert.True(next.Enabled);
+                Field<Button>(form, "btnCancel").PerformClick();
+                Assert.True(form.IsDisposed);
             }
         }
 
         /// <summary>Walks the wizard to step 3, sets its two boxes and clicks Install &amp; Launch.</summary>
-        static void Install(bool desktopShortcut, bool launchNow) {
+        static void InstallFromStep3(bool desktopShortcut, bool launchNow) {
             using (var form = new SetupForm()) {
                 form.Show();
                 var next = Field<Button>(form, "btnNext");
@@ -63,11 +62,11 @@ namespace Tests {
                 File.Delete(Path.Combine(Desktop, "BrimeRix.lnk"));
                 File.WriteAllText(Path.Combine(Desktop, "SyriVik AI.lnk"), "");
                 File.Delete(Path.Combine(app, "package-lock.json"));
-                File.Delete(Path.Combine(app, "data", "terms_accepted.json"));
+                Exec("rm", "-rf " + Path.Combine(app, "data"));
                 Process.Start(new ProcessStartInfo("node", "src/server.js") { UseShellExecute = false, WorkingDirectory = app });
-                Assert.True(Tests.Install.WaitFor(Tests.Install.ServerAnswers));
+                Assert.True(WaitFor(ServerAnswers));
 
-                Install(desktopShortcut: true, launchNow: true);
+                InstallFromStep3(desktopShortcut: true, launchNow: true);
 
                 Assert.True(File.Exists(Path.Combine(app, "package-lock.json")));
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimeRix"))
@@ -77,7 +76,7 @@ namespace Tests {
                 Assert.Contains("TargetPath=" + app + "/BrimeRix.exe", File.ReadAllText(Path.Combine(Desktop, "BrimeRix.lnk")));
                 Assert.False(File.Exists(Path.Combine(Desktop, "SyriVik AI.lnk")));
                 Assert.True(File.Exists(Path.Combine(app, "data", "terms_accepted.json")));
-                Assert.True(Tests.Install.WaitFor(() => File.Exists(install.Edge)));
+                Assert.True(WaitFor(() => File.Exists(install.Edge)));
                 Assert.Equal("--app=http://localhost:3000", File.ReadAllText(install.Edge).Trim());
             }
         }
@@ -87,7 +86,7 @@ namespace Tests {
             using (var install = new Install()) {
                 install.Enter();
                 File.Delete(Path.Combine(Desktop, "BrimeRix.lnk"));
-                Install(desktopShortcut: false, launchNow: false);
+                InstallFromStep3(desktopShortcut: false, launchNow: false);
                 Assert.True(File.Exists(Path.Combine(install.Dir, "BrimeRix", "BrimeRix.lnk")));
                 Assert.False(File.Exists(Path.Combine(Desktop, "BrimeRix.lnk")));
             }

@@ -6,6 +6,7 @@ using JalleLix;
 using MeltaTorUninstall;
 using Microsoft.Win32;
 using Xunit;
+using static Tests.Install;
 
 namespace Tests {
     public class UninstallTests {
@@ -16,7 +17,7 @@ namespace Tests {
                 using (var form = new UninstallForm(install.App)) {
                     form.Show();
                     Assert.Contains(form.Controls.OfType<Label>(), l => l.Text == "Location: " + install.App);
-                    SetupTests.Field<Button>(form, "btnCancel").PerformClick();
+                    Field<Button>(form, "btnCancel").PerformClick();
                     Assert.True(form.IsDisposed);
                 }
                 SetupForm.RegisterUninstallerForDirectory(install.App);
@@ -24,15 +25,15 @@ namespace Tests {
                 using (var form = new UninstallForm(install.App))
                 using (var closer = new System.Windows.Forms.Timer { Interval = 200 }) {
                     form.Show();
-                    SetupTests.Field<CheckBox>(form, "chkDeleteUserData").Checked = true;
+                    Field<CheckBox>(form, "chkDeleteUserData").Checked = true;
                     // Closes the success message, the one other open form.
                     closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form)?.Close();
                     closer.Start();
-                    SetupTests.Field<Button>(form, "btnUninstall").PerformClick();
+                    Field<Button>(form, "btnUninstall").PerformClick();
                     Assert.True(form.IsDisposed);
                 }
                 Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimeRix"));
-                Assert.True(Install.WaitFor(() => !Directory.Exists(install.App)));
+                Assert.True(WaitFor(() => !Directory.Exists(install.App)));
             }
         }
 
@@ -43,11 +44,11 @@ namespace Tests {
                 install.Run("BrimeRix.exe", "--background");
                 Directory.CreateDirectory(Path.Combine(install.App, "data"));
                 install.Run("BrimeRix-Uninstall.exe", "--quiet");
-                Assert.False(Install.ServerAnswers());
+                Assert.False(ServerAnswers());
                 Assert.Null(install.RegistryValue("InstallLocation"));
                 Assert.False(File.Exists(Path.Combine(install.Home, "Desktop", "BrimeRix.lnk")));
                 Assert.False(Directory.Exists(Path.Combine(install.Dir, "BrimeRix")));
-                Assert.True(Install.WaitFor(() => !File.Exists(Path.Combine(install.App, "BrimeRix.exe"))));
+                Assert.True(WaitFor(() => !File.Exists(Path.Combine(install.App, "BrimeRix.exe"))));
                 Assert.False(File.Exists(Path.Combine(install.App, "package.json")));
                 Assert.True(Directory.Exists(Path.Combine(install.App, "data")));
             }
