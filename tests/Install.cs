@@ -17,12 +17,13 @@ namespace Tests {
     /// stubs/ first on PATH, behind a folder whose msedge writes down the address it is asked to open.
     /// </summary>
     class Install : IDisposable {
+        static readonly string UserPath = Environment.GetEnvironmentVariable("PATH");
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "brimerix-" + Guid.NewGuid().ToString("N"));
         public string App => Path.Combine(Dir, "app");
         public string Home => Path.Combine(Dir, "home");
         public string Edge => Path.Combine(Dir, "edge.txt");
-        public string SearchPath => Path.Combine(Dir, "bin") + ":" + Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+        public string SearchPath => Path.Combine(Dir, "bin") + ":" + Path.Combine(Root, "stubs") + ":" + UserPath;
 
         public Install() {
             Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
