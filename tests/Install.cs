@@ -17,6 +17,7 @@ namespace Tests {
     /// stubs/ first on PATH, behind a folder whose msedge writes down the address it is asked to open.
     /// </summary>
     class Install : IDisposable {
+        public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimeRix";
         static readonly string UserPath = Environment.GetEnvironmentVariable("PATH");
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "brimerix-" + Guid.NewGuid().ToString("N"));

@@ -69,7 +69,7 @@ namespace Tests {
                 InstallFromStep3(desktopShortcut: true, launchNow: true);
 
                 Assert.True(File.Exists(Path.Combine(app, "package-lock.json")));
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimeRix"))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKey))
                     Assert.Equal(app, key.GetValue("InstallLocation"));
                 Assert.Contains("TargetPath=" + app + "/BrimeRix.exe", File.ReadAllText(Path.Combine(install.Dir, "BrimeRix", "BrimeRix.lnk")));
                 Assert.Contains("TargetPath=" + app + "/BrimeRix-Uninstall.exe", File.ReadAllText(Path.Combine(install.Dir, "BrimeRix", "Uninstall BrimeRix.lnk")));

@@ -32,7 +32,7 @@ namespace Tests {
                     Field<Button>(form, "btnUninstall").PerformClick();
                     Assert.True(form.IsDisposed);
                 }
-                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimeRix"));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
                 Assert.True(WaitFor(() => !Directory.Exists(install.App)));
             }
         }
