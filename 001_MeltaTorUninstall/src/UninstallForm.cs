@@ -130,10 +130,11 @@ namespace MeltaTorUninstall
             // 1. Stop background service on port 3000
             try
             {
-                // This kills whatever process is listening on local port 3000. If nothing is
-                // listening, the command does nothing.
+                // This kills the process listening on local port 3000 when its command line runs
+                // a script from this install folder, as the launcher starts the server. If nothing
+                // such is listening, the command does nothing.
                 ProcessStartInfo killInfo = new ProcessStartInfo("powershell.exe",
-                    "-NoProfile -WindowStyle Hidden -Command \"$c = Get-NetTCPConnection -LocalPort 3000 -State Listen -ErrorAction SilentlyContinue; if ($c) { Stop-Process -Id $c.OwningProcess -Force -ErrorAction SilentlyContinue }\"");
+                    "-NoProfile -WindowStyle Hidden -Command \"$c = Get-NetTCPConnection -LocalPort 3000 -State Listen -ErrorAction SilentlyContinue; if ($c) { $p = Get-CimInstance Win32_Process | Where-Object { $c.OwningProcess -contains $_.ProcessId -and $_.CommandLine -like '*" + Path.Combine(targetDir, "*").Replace("'", "''") + "' }; if ($p) { Stop-Process -Id $p.ProcessId -Force -ErrorAction SilentlyContinue } }\"");
                 killInfo.CreateNoWindow = true;
                 killInfo.UseShellExecute = false;
                 var p = Process.Start(killInfo);
@@ -209,8 +210,10 @@ namespace MeltaTorUninstall
                 {
                     // The two-second timeout lets this uninstaller exit and release its own files
                     // before cmd deletes them. Keeping user data removes only the program files
-                    // listed here. Otherwise the whole install folder is removed.
-                    string cmdArg = !deleteUserData
+                    // listed here. Otherwise the whole install folder is removed, when it holds the
+                    // server script as an install does; any other folder keeps all but these files.
+                    bool isAppDir = File.Exists(Path.Combine(targetDir, "dist", "server.mjs")) || File.Exists(Path.Combine(targetDir, "src", "server.js"));
+                    string cmdArg = !deleteUserData || !isAppDir
                         ? "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Path.Combine(targetDir, "dist") + "\" & rmdir /s /q \"" + Path.Combine(targetDir, "node_modules") + "\" & del /f /q \"" + Path.Combine(targetDir, "BrimeRix*.exe") + "\" \"" + Path.Combine(targetDir, "package*.json") + "\" \"" + Path.Combine(targetDir, "license_public.pem") + "\""
                         : "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + targetDir + "\"";
 

@@ -414,9 +414,9 @@ STEP 4: UNINSTALL ANYTIME FROM WINDOWS CONTROL PANEL
                 psi.WorkingDirectory = appDir;
                 psi.UseShellExecute = false;
                 Process p = Process.Start(psi);
-                // Waits at most 180000 ms (3 minutes) for npm. After that setup continues whether
-                // or not the install has finished, and the npm process is not stopped.
-                if (p != null) p.WaitForExit(180000);
+                // Waits until npm has finished, so the app is not launched on a partial
+                // node_modules.
+                if (p != null) p.WaitForExit();
             } catch { }
         }
 

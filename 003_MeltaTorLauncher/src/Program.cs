@@ -78,8 +78,8 @@ namespace MeltaTorLauncher {
                     
                     Process npmProc = Process.Start(npmInstallInfo);
                     if (npmProc != null) {
-                        // Wait up to 3 minutes for local package builds/installs
-                        npmProc.WaitForExit(180000);
+                        // Wait for local package builds/installs to finish
+                        npmProc.WaitForExit();
                     }
                 } catch { }
             }
@@ -93,7 +93,9 @@ namespace MeltaTorLauncher {
                         
                     ProcessStartInfo backInfo = new ProcessStartInfo();
                     backInfo.FileName = nodePath;
-                    backInfo.Arguments = mainScript;
+                    // The full path names this install in the server's command line, which the
+                    // uninstaller checks before it ends the server.
+                    backInfo.Arguments = "\"" + Path.Combine(runDir, mainScript) + "\"";
                     backInfo.WorkingDirectory = runDir;
                     
                     // Run the Node.js server without a visible console window
