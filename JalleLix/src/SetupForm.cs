@@ -426,8 +426,8 @@ STEP 4: UNINSTALL ANYTIME FROM WINDOWS CONTROL PANEL
         /// </summary>
         public static void RegisterUninstallerForDirectory(string targetDir) {
             try {
-                string exeName = Path.Combine(targetDir, "BrimeRix.exe");
-                string unName = Path.Combine(targetDir, "BrimeRix-Uninstall.exe");
+                string exePath = Path.Combine(targetDir, "BrimeRix.exe");
+                string unExe = Path.Combine(targetDir, "BrimeRix-Uninstall.exe");
                 // Written under HKCU, so the entry is per-user and needs no elevation. Re-running
                 // overwrites the same values under the same key.
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UNINSTALL_REG_KEY)) {
@@ -436,14 +436,14 @@ STEP 4: UNINSTALL ANYTIME FROM WINDOWS CONTROL PANEL
                     key.SetValue("DisplayVersion", APP_VERSION, RegistryValueKind.String);
                     key.SetValue("Publisher", "BrimeRix", RegistryValueKind.String);
                     // ",0" selects the first icon resource inside the exe.
-                    key.SetValue("DisplayIcon", exeName + ",0", RegistryValueKind.String);
+                    key.SetValue("DisplayIcon", exePath + ",0", RegistryValueKind.String);
                     key.SetValue("InstallLocation", targetDir, RegistryValueKind.String);
                     // yyyyMMdd gives an eight-digit year-month-day string, the form the Programs
                     // list reads for the install date.
                     key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String);
-                    key.SetValue("UninstallString", "\"" + unName + "\"", RegistryValueKind.String);
+                    key.SetValue("UninstallString", "\"" + unExe + "\"", RegistryValueKind.String);
                     // Same uninstaller with --quiet appended, for tools that uninstall without UI.
-                    key.SetValue("QuietUninstallString", "\"" + unName + "\" --quiet", RegistryValueKind.String);
+                    key.SetValue("QuietUninstallString", "\"" + unExe + "\" --quiet", RegistryValueKind.String);
                     key.SetValue("URLInfoAbout", "https://brimerix.example", RegistryValueKind.String);
                     // NoModify and NoRepair set to 1 hide the Change and Repair actions, leaving
                     // only Uninstall.

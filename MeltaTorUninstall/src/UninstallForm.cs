@@ -161,8 +161,8 @@ namespace MeltaTorUninstall
                 if (Directory.Exists(smDir)) Directory.Delete(smDir, true);
 
                 string startupPath = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
-                string[] sup = { "BrimeRix.lnk" };
-                foreach (string lnk in sup)
+                string[] startupShortcuts = { "BrimeRix.lnk" };
+                foreach (string lnk in startupShortcuts)
                 {
                     string f = Path.Combine(startupPath, lnk);
                     if (File.Exists(f)) File.Delete(f);
