@@ -42,7 +42,7 @@ namespace JalleLix {
                 if (File.Exists(Path.Combine(parentDir, "dist", "server.mjs")) || File.Exists(Path.Combine(parentDir, "src", "server.js"))) appDir = parentDir;
             }
 
-            this.Text = "BrimeRix v3.1.21 — Setup & DPDP Act Compliance Wizard";
+            this.Text = "BrimeRix v" + APP_VERSION + " — Setup & DPDP Act Compliance Wizard";
             this.Size = new Size(780, 600);
             this.MinimumSize = new Size(780, 600);
             this.StartPosition = FormStartPosition.CenterScreen;

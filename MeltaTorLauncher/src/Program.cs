@@ -28,8 +28,7 @@ namespace MeltaTorLauncher {
                 return;
             }
 
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string runDir = baseDir.TrimEnd('\\', '/');
+            string runDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             // If the launcher sits one folder below the app, run from the parent. It only switches
             // when the parent holds a server script, otherwise it stays in the base directory.
             if (!File.Exists(Path.Combine(runDir, "dist", "server.mjs")) && !File.Exists(Path.Combine(runDir, "src", "server.js"))) {
@@ -39,14 +38,13 @@ namespace MeltaTorLauncher {
                 }
             }
 
-            string nodeExe = "node.exe";
             string[] commonPaths = new string[] {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "nodejs", "node.exe"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "nodejs", "node.exe"),
                 "C:\\Program Files\\nodejs\\node.exe"
             };
 
-            string nodePath = FindExecutable(nodeExe, commonPaths);
+            string nodePath = FindExecutable("node.exe", commonPaths);
             if (string.IsNullOrEmpty(nodePath)) {
                 if (!isBackground) {
                     MessageBox.Show(

@@ -236,8 +236,7 @@ namespace MeltaTorUninstall
         {
             // BaseDirectory ends with a separator, which is trimmed here. A registry
             // InstallLocation replaces this value only when that folder exists.
-            string targetDir = AppDomain.CurrentDomain.BaseDirectory;
-            targetDir = targetDir.TrimEnd('\\', '/');
+            string targetDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
             // Try reading from HKEY_CURRENT_USER
             try
